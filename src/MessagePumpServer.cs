@@ -150,10 +150,8 @@ namespace Torritix.NamedPipeRPC
                 }
                 log.WriteLog("Received 0 length message, shutting down gracefully");
                 lock (queue)
-                {
                     Monitor.PulseAll(queue);
-                    Environment.Exit(0);
-                }
+                Environment.Exit(0);
             }
             catch (Exception e)
             {

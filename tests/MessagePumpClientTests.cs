@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Torritix.NamedPipeRPC;
 using Xunit;
 
@@ -43,6 +44,18 @@ namespace Torritix.NamedPipeRPC.Tests
         static int HelperId(MessagePumpClient client)
         {
             return (int)client.Invoke(new Func<int>(Remote.ProcessId), new object[0]);
+        }
+
+        static bool IsRunning(int processId)
+        {
+            try
+            {
+                return !Process.GetProcessById(processId).HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return false;
+            }
         }
 
         [Fact]
@@ -100,6 +113,21 @@ namespace Torritix.NamedPipeRPC.Tests
             Win32Exception e = Assert.Throws<Win32Exception>(() => pending.AsyncState);
             Assert.Equal("Proxy process has gone away", e.Message);
             Assert.NotEqual(first, HelperId(client));
+        }
+
+        [Fact]
+        public void IdleHelperExitsAndTheNextCallStartsAnother()
+        {
+            MessagePumpClient client = new MessagePumpClient(HostPath, MessagePumpTransport.Socket, false);
+            client.IdleTimeout = 500;
+            int first = HelperId(client);
+
+            Thread.Sleep(2000);
+            Task<int> next = Task.Run(() => HelperId(client));
+
+            Assert.False(IsRunning(first));
+            Assert.True(next.Wait(10000));
+            Assert.NotEqual(first, next.Result);
         }
 
         [Fact]
