@@ -28,6 +28,7 @@ namespace Torritix.NamedPipeRPC
                         string filePath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                         filePath = Path.Combine(filePath, "Northwind Labs");
                         filePath = Path.Combine(filePath, Path.GetFileNameWithoutExtension(processName) + ".log");
+                        Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                         using (TextWriter writer = File.AppendText(filePath))
                         {
                             writer.WriteLine(output, parameters);

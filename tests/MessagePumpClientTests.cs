@@ -139,5 +139,19 @@ namespace Torritix.NamedPipeRPC.Tests
             Assert.Throws<MessagePumpException>(() => HelperId(client));
         }
 
+        [Fact]
+        public void LoggingWritesTheLogFileOfBothSides()
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Northwind Labs");
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            MessagePumpClient client = new MessagePumpClient(HostPath, MessagePumpTransport.Socket, true);
+
+            HelperId(client);
+
+            string log = File.ReadAllText(Path.Combine(folder, "NamedPipeHost.log"));
+            Assert.Contains("Launching message pump client: ", log);
+            Assert.Contains("Executing ", log);
+        }
     }
 }
