@@ -110,7 +110,7 @@ namespace Torritix.NamedPipeRPC
                 {
                     do
                     {
-                        log.WriteLog(String.Format("{0}: {1}", e.GetType().Name, e.Message));
+                        log.WriteLog("{0}: {1}", e.GetType().Name, e.Message);
                         log.WriteLog(e.StackTrace);
                         e = e.InnerException;
                     }
@@ -157,7 +157,7 @@ namespace Torritix.NamedPipeRPC
             {
                 do
                 {
-                    log.WriteLog(String.Format("{0}: {1}", e.GetType().Name, e.Message));
+                    log.WriteLog("{0}: {1}", e.GetType().Name, e.Message);
                     log.WriteLog(e.StackTrace);
                     e = e.InnerException;
                 }

@@ -45,7 +45,7 @@ namespace Torritix.NamedPipeRPC
         static object messageIDSeedLock = new object();
         static int messageIDSeed = 0;
 
-        AutoResetEvent waitHandle;
+        ManualResetEvent waitHandle;
 
         internal int MessageId
         {
@@ -144,7 +144,7 @@ namespace Torritix.NamedPipeRPC
                 Exception e = exc;
                 do
                 {
-                    MessagePumpServer.Log.WriteLog(String.Format("{0}: {1}", e.GetType().Name, e.Message));
+                    MessagePumpServer.Log.WriteLog("{0}: {1}", e.GetType().Name, e.Message);
                     MessagePumpServer.Log.WriteLog(e.StackTrace);
                     e = e.InnerException;
                 }
@@ -155,6 +155,8 @@ namespace Torritix.NamedPipeRPC
 
         internal static object DecodeObject(byte[] bytes, List<Assembly> assemblies)
         {
+            if (bytes == null)
+                return null;
             BinaryFormatter binaryFormatter = new BinaryFormatter();
             binaryFormatter.Binder = new MessageRequestBinder(assemblies);
             ResolveEventHandler resolveHandler = delegate(object sender, ResolveEventArgs args)
@@ -197,6 +199,8 @@ namespace Torritix.NamedPipeRPC
 
         internal static byte[] EncodeObject(object obj, List<string> hints)
         {
+            if (obj == null)
+                return null;
             BinaryFormatter binaryFormatter = new BinaryFormatter();
             MemoryStream stream = new MemoryStream();
             binaryFormatter.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Full;
@@ -236,7 +240,7 @@ namespace Torritix.NamedPipeRPC
                 lock (this)
                 {
                     if (waitHandle == null)
-                        waitHandle = new AutoResetEvent(response != null);
+                        waitHandle = new ManualResetEvent(response != null);
                     return waitHandle;
                 }
             }

@@ -52,25 +52,32 @@ namespace Torritix.NamedPipeRPC
         public MessageResponse(SerializationInfo info, StreamingContext context)
         {
             messageID = info.GetInt32("i");
-            List<Assembly> availableAssemblies = new List<Assembly>();
-            foreach (string assemblyLocation in (string[])info.GetValue("h", typeof(string[])))
+            try
             {
-                AssemblyName name = AssemblyName.GetAssemblyName(assemblyLocation);
-                if (name.KeyPair == null)
-                    availableAssemblies.Add(Assembly.LoadFrom(assemblyLocation));
-                else
-                    availableAssemblies.Add(Assembly.Load(name));
+                List<Assembly> availableAssemblies = new List<Assembly>();
+                foreach (string assemblyLocation in (string[])info.GetValue("h", typeof(string[])))
+                {
+                    AssemblyName name = AssemblyName.GetAssemblyName(assemblyLocation);
+                    if (name.KeyPair == null)
+                        availableAssemblies.Add(Assembly.LoadFrom(assemblyLocation));
+                    else
+                        availableAssemblies.Add(Assembly.Load(name));
+                }
+                foreach (SerializationEntry entry in info)
+                {
+                    if (entry.Name == "r")
+                    {
+                        response = MessageRequest.DecodeObject((byte[])entry.Value, availableAssemblies);
+                    }
+                    else if (entry.Name == "e")
+                    {
+                        exception = (Exception)MessageRequest.DecodeObject((byte[])entry.Value, availableAssemblies);
+                    }
+                }
             }
-            foreach (SerializationEntry entry in info)
+            catch (Exception exc)
             {
-                if (entry.Name == "r")
-                {
-                    response = MessageRequest.DecodeObject((byte[])entry.Value, availableAssemblies);
-                }
-                else if (entry.Name == "e")
-                {
-                    exception = (Exception)MessageRequest.DecodeObject((byte[])entry.Value, availableAssemblies);
-                }
+                exception = exc;
             }
         }
 

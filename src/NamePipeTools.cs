@@ -45,7 +45,7 @@ namespace Torritix.NamedPipeRPC
         public static Stream AcceptPipe(SafeFileHandle handle)
         {
             int result = ConnectNamedPipe(handle, IntPtr.Zero);
-            if (result != 1)
+            if (result != 1 && Marshal.GetLastWin32Error() != 535 /*ERROR_PIPE_CONNECTED*/)
                 throw new IOException(string.Format("Couldn't accept named pipe connection: {0}", Marshal.GetLastWin32Error()));
             return new FileStream(handle, FileAccess.ReadWrite, BUFFER_SIZE, true);
         }

@@ -61,6 +61,7 @@ namespace Torritix.NamedPipeRPC
 					Monitor.Wait( pendingResponses );
                 }
                 pendingResponses.Remove( -1 );
+                pendingMessages = 0;
             }
 
         }
@@ -98,6 +99,7 @@ namespace Torritix.NamedPipeRPC
                                 }
                                 catch (Win32Exception ex)
                                 {
+                                    listener.Close();
                                     throw new MessagePumpException(ex.Message) { Ignorable = ex.NativeErrorCode == 1223 };//If it was cancelled by the user
                                 }
                                 Exception startException = null;
@@ -128,6 +130,7 @@ namespace Torritix.NamedPipeRPC
                                     otherProcess = null;
                                     throw new TimeoutException("Message pump server application failed to launch in 5 seconds",startException);
                                 }
+                                listener.Close();
 
 
                                 //Redirect stderr and stdout to console for debug
@@ -156,6 +159,7 @@ namespace Torritix.NamedPipeRPC
                                 }
                                 catch (Win32Exception ex)
                                 {
+                                    namedPipe.Dispose();
                                     throw new MessagePumpException(ex.Message);
                                 }
 
@@ -181,6 +185,7 @@ namespace Torritix.NamedPipeRPC
                                     catch { }
                                     try { waitConnect.Abort(); }
                                     catch { }
+                                    namedPipe.Dispose();
                                     otherProcess = null;
                                     throw new TimeoutException("Message pump server application failed to launch in 5 seconds", startException);
                                 }
@@ -377,6 +382,7 @@ namespace Torritix.NamedPipeRPC
 
         private void SaveResponse(MessageResponse response)
         {
+            lock (otherProcessRunning)
             lock (pendingResponses)
             {
                 pendingResponses.Add(response.MessageId, response);

@@ -65,6 +65,7 @@ namespace Torritix.NamedPipeRPC.Tests
 
             Assert.NotEqual(Process.GetCurrentProcess().Id, HelperId(client));
             Assert.Equal(42, client.Invoke(new Func<int, int>(new Remote { Amount = 40 }.Add), new object[] { 2 }));
+            Assert.Equal(true, client.Invoke(new Func<string, bool>(string.IsNullOrEmpty), new object[] { null }));
         }
 
         [Fact]
@@ -83,6 +84,7 @@ namespace Torritix.NamedPipeRPC.Tests
             IAsyncResult result = client.BeginInvoke(new Func<int, int>(new Remote { Amount = 1 }.Add), new object[] { 6 });
 
             Assert.True(result.AsyncWaitHandle.WaitOne(10000));
+            Assert.True(result.AsyncWaitHandle.WaitOne(0));
             Assert.True(result.IsCompleted);
             Assert.Equal(7, result.AsyncState);
         }
