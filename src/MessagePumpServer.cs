@@ -92,11 +92,11 @@ namespace Torritix.NamedPipeRPC
                                 break;
                             }
                         }
-                        MessageResponse request = queue.Dequeue();
-                        log.WriteLog("Sending message ID: {0}", request.MessageId);
+                        MessageResponse response = queue.Dequeue();
+                        log.WriteLog("Sending message ID: {0}", response.MessageId);
 
                         MemoryStream stream = new MemoryStream();
-                        formatter.Serialize(stream, request);
+                        formatter.Serialize(stream, response);
 
                         MemoryStream prefixStream = new MemoryStream();
                         BinaryWriter prefixWriter = new BinaryWriter(prefixStream);
@@ -173,14 +173,13 @@ namespace Torritix.NamedPipeRPC
             ExecuteMessage((MessageRequest)state);
         }
 
-        internal void ExecuteMessage(MessageRequest state)
+        internal void ExecuteMessage(MessageRequest request)
         {
-            MessageRequest request = (MessageRequest)state;
             try
             {
                 log.WriteLog("Executing {0}: {1}", request.MessageId, request.MethodName);
-                MessageResponse respond = request.Invoke();
-                QueueResponse(respond);
+                MessageResponse response = request.Invoke();
+                QueueResponse(response);
             }
             catch (Exception e)
             {
