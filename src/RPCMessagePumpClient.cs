@@ -317,7 +317,7 @@ namespace Torritix.NamedPipeRPC
 
         void OutputStreamThread(object obj)
         {
-            BinaryFormatter bs = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter();
             Process currentProcess;
             lock (otherProcessRunning)
             {
@@ -363,7 +363,7 @@ namespace Torritix.NamedPipeRPC
                 try
                 {
                     MemoryStream bodyStream = new MemoryStream();
-                    bs.Serialize(bodyStream, request);
+                    formatter.Serialize(bodyStream, request);
 
                     MemoryStream headerStream = new MemoryStream();
                     new BinaryWriter(headerStream).Write((int)bodyStream.Length);
@@ -439,7 +439,7 @@ namespace Torritix.NamedPipeRPC
 
         void InputStreamThread(object obj)
         {
-            BinaryFormatter bs = new BinaryFormatter();
+            BinaryFormatter formatter = new BinaryFormatter();
             Process currentProcess;
             lock (otherProcessRunning)
             {
@@ -476,7 +476,7 @@ namespace Torritix.NamedPipeRPC
                 }
                 try
                 {
-                    MessageResponse response = (MessageResponse)bs.Deserialize(ms);
+                    MessageResponse response = (MessageResponse)formatter.Deserialize(ms);
                     SaveResponse(response);
                 }
                 catch (Exception)
@@ -509,10 +509,10 @@ namespace Torritix.NamedPipeRPC
         }
         private void BackgroundDequeueResponse(MessageRequest request)
         {
-            Thread th = new Thread(DequeResponse);
+            Thread th = new Thread(DequeueAndAssignResponse);
             th.Start(request);
         }
-        void DequeResponse(object state)
+        void DequeueAndAssignResponse(object state)
         {
             MessageRequest request = (MessageRequest)state;
             MessageResponse response = DequeueResponse(request);
