@@ -13,7 +13,7 @@ namespace Torritix.NamedPipeRPC
         const uint GENERIC_READ = 0x80000000;
         const uint GENERIC_WRITE = 0x40000000;
         const uint OPEN_EXISTING = 3;
-        const uint DUPLEX = 3;
+        const uint PIPE_ACCESS_DUPLEX = 0x00000003;
         const uint FILE_FLAG_OVERLAPPED = 0x40000000;
         const int BUFFER_SIZE = 4096;
 
@@ -32,8 +32,6 @@ namespace Torritix.NamedPipeRPC
 
         public static SafeFileHandle CreatePipe(string name, uint maxClients)
         {
-            const uint PIPE_ACCESS_DUPLEX = 0x00000003;
-            const uint FILE_FLAG_OVERLAPPED = 0x40000000; 
             SafeFileHandle pipe = CreateNamedPipe(name, PIPE_ACCESS_DUPLEX | FILE_FLAG_OVERLAPPED,
                  0 /*PIPE_TYPE_BYTE*/ | 0 /*PIPE_WAIT*/,
                  maxClients, BUFFER_SIZE, BUFFER_SIZE, 0, IntPtr.Zero);
