@@ -390,20 +390,17 @@ namespace Torritix.NamedPipeRPC
                 pendingMessages--;
                 if (pendingMessages == 0)
                 {
-                    lock (otherProcessRunning)
+                    if (timeoutTimer != null)
                     {
-                        if (timeoutTimer != null)
-                        {
-                            timeoutTimer.Dispose();
-                        }
-                        if (idleTimeout > 0)
-                        {
-                            timeoutTimer = new Timer(new TimerCallback(ShutdownProcess), null, idleTimeout, Timeout.Infinite);
-                        }
-                        else
-                        {
-                            timeoutTimer = null;
-                        }
+                        timeoutTimer.Dispose();
+                    }
+                    if (idleTimeout > 0)
+                    {
+                        timeoutTimer = new Timer(new TimerCallback(ShutdownProcess), null, idleTimeout, Timeout.Infinite);
+                    }
+                    else
+                    {
+                        timeoutTimer = null;
                     }
                 }
             }
